@@ -54,7 +54,7 @@ namespace Updater
             return null;
         }
 
-        public static string GetTagContent(string xml, string element, string defaultValue)
+        public static string GetTagContent(string xml, string element, string defaultValue = null)
         {
             string regexText = string.Format(@"(?<={0}>)[\S\s]*?(?=\<\/{0})", element);
             Match match = Regex.Match(xml, regexText, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.IgnorePatternWhitespace);

@@ -1630,7 +1630,7 @@ namespace Updater
 				DateTime localDate = DateTime.MinValue;
 				long localSize = 0;
 
-				string localArchiveFolder = Path.Combine(targetDir, "updates");
+				string localArchiveFolder = Path.Combine(this.targetDir, "updates");
 				string localArchiveFile = Path.Combine(localArchiveFolder, archiveFile);
 
 				if (File.Exists(localArchiveFile))
