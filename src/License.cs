@@ -123,7 +123,7 @@ namespace Updater
             }
 
             string r = string.Empty;
-            while (s.Length > 2)
+            while (s.Length >= 2)
             {
                 char c = (char)Convert.ToInt32(s.Substring(0, 2), 16);
                 r += c.ToString();

@@ -527,6 +527,10 @@ namespace Updater
 				{
 					serverPath = "/" + serverPath;
 				}
+				if (!serverPath.EndsWith("/"))
+				{
+					serverPath += "/";
+				}
 				versionsFileName = mc.nz(Z_REG.GetSetting(key: "", appName: "CareUp", valueName: "VersionFile"), "versions.txt");
 				historyFileName = mc.nz(Z_REG.GetSetting(key: "", appName: "CareUp", valueName: "HistoryFile"), "history.txt");
 
