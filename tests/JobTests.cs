@@ -82,7 +82,7 @@ namespace CareUp.Tests
 			using (Setup t = new Setup())
 			{
 				t.NewerBasisOnServer();
-				Setup.System("7", "hash", "<Lizenz><KundeID>8</KundeID></Lizenz>");
+				Setup.SystemTable("7", "hash", "<Lizenz><KundeID>8</KundeID></Lizenz>");
 
 				t.Start().WaitFor("Kundennummer in Lizenz stimmt nicht!");
 
@@ -96,7 +96,7 @@ namespace CareUp.Tests
 			using (Setup t = new Setup())
 			{
 				t.NewerBasisOnServer();
-				Setup.System("7", "hash", "<KundeID>7</KundeID><WartungMaxVersion>3.1.0.1</WartungMaxVersion><Modul><Name>M</Name></Modul>");
+				Setup.SystemTable("7", "hash", "<KundeID>7</KundeID><WartungMaxVersion>3.1.0.1</WartungMaxVersion><Modul><Name>M</Name></Modul>");
 
 				t.Start().WaitFor(Maintenance);
 				Assert.False(t.Next.Enabled);
@@ -244,7 +244,7 @@ namespace CareUp.Tests
 				t.NewerBasisOnServer();
 				// read by UpdateToNextVersion only: LoadServerVersions would refuse it
 				t.Write("care32/versions.txt", "Basis.exe;3.2.0.0");
-				Setup.System("7", "hash", "<KundeID>7</KundeID><ServerHash>abc</ServerHash><WartungMaxVersion>3.1.0.1</WartungMaxVersion>");
+				Setup.SystemTable("7", "hash", "<KundeID>7</KundeID><ServerHash>abc</ServerHash><WartungMaxVersion>3.1.0.1</WartungMaxVersion>");
 
 				t.Start().WaitFor(Maintenance);
 
@@ -275,7 +275,7 @@ namespace CareUp.Tests
 			using (Setup t = new Setup())
 			{
 				t.NewerBasisOnServer();
-				Setup.System(null, null, null);
+				Setup.SystemTable(null, null, null);
 
 				t.Start().WaitFor("Fehler beim Lizenzvergleich!");
 

@@ -66,7 +66,7 @@ namespace CareUp.Tests
 			Setting("CurrentApplication", "TargetDir", Install);
 			Setting("CareUp", "ServerName", "http://127.0.0.1:" + Port);
 			Setting("CareUp", "ServerPath", "files/care31");
-			System("7", "", "");
+			SystemTable("7", "", "");
 		}
 
 		public static string LogFile
@@ -106,7 +106,7 @@ namespace CareUp.Tests
 		}
 
 		// the System table of the CARE3 database; id null: no System table at all
-		public static void System(string id, string hash, string lizenz)
+		public static void SystemTable(string id, string hash, string lizenz)
 		{
 			DataSet dataSet = new DataSet("CARE3");
 			if (id != null)
@@ -195,7 +195,7 @@ namespace CareUp.Tests
 
 		public static string Version(string file)
 		{
-			return global::System.Diagnostics.FileVersionInfo.GetVersionInfo(file).FileVersion;
+			return System.Diagnostics.FileVersionInfo.GetVersionInfo(file).FileVersion;
 		}
 
 		public void Dispose()
