@@ -825,6 +825,8 @@ namespace Updater
 					return false;
 				}
 
+				dataTable.Rows.Clear();
+
 				using (StringReader reader = new StringReader(s))
 				{
 					string serverLine;
@@ -1384,7 +1386,7 @@ namespace Updater
 
 		private void DeleteRenamedFiles()
 		{
-			for (int j = 0; j < MaxExtensionNumber; j++)
+			for (int j = 0; j <= MaxExtensionNumber; j++)
 			{
 				Application.DoEvents();
 				foreach (DataRow dataRow in dataTable.Rows)
