@@ -122,8 +122,9 @@ namespace CareUp.Tests
 				Assert.Equal("3.1.0.2", Setup.Version(Path.Combine(t.Install, "Basis.exe")));
 				Assert.Equal("3.1.0.1", Setup.Version(Path.Combine(t.Install, "backups", "Basis.bak")));
 				Assert.Equal("Handbuch", File.ReadAllText(Path.Combine(t.Install, "Handbuch", "Kapitel", "Handbuch.txt")));
-				t.Until(() => File.Exists(Path.Combine(t.Install, "Basis.log")) && new FileInfo(Path.Combine(t.Install, "Basis.log")).Length > 0);
-				Assert.Equal("Basis 3.1.0.2 gestartet", File.ReadAllText(Path.Combine(t.Install, "Basis.log")));
+				string log = Path.Combine(t.Install, "Basis.log");
+				t.Until(() => File.Exists(log) && new FileInfo(log).Length > 0);
+				Assert.Equal("Basis 3.1.0.2 gestartet", File.ReadAllText(log));
 				Assert.Equal(new[] { "Basis.exe", "Basis.log" }, Directory.GetFiles(t.Install).Select(Path.GetFileName).OrderBy(f => f));
 			}
 		}
