@@ -409,7 +409,7 @@ namespace Updater
 					}
 					break;
 
-				case 7:
+				case DownloadStep:
 					if (DownloadFiles())
 					{
 						Percent = 60;
@@ -447,7 +447,7 @@ namespace Updater
 					}
 					break;
 
-				case 9:
+				case MaxStep:
 					CallCaller();
 
 					Exit();
@@ -464,9 +464,9 @@ namespace Updater
 			lblOnline.Font = step >= 2 ? lbl0.Font : lblCaption.Font;
 			lblCompare.Font = step >= 3 ? lbl0.Font : lblCaption.Font;
 			lblHistory.Font = step >= 6 ? lbl0.Font : lblCaption.Font;
-			lblDownload.Font = step >= 7 ? lbl0.Font : lblCaption.Font;
+			lblDownload.Font = step >= DownloadStep ? lbl0.Font : lblCaption.Font;
 			lblUpdate.Font = step >= 8 ? lbl0.Font : lblCaption.Font;
-			lblDone.Font = step >= 9 ? lbl0.Font : lblCaption.Font;
+			lblDone.Font = step >= MaxStep ? lbl0.Font : lblCaption.Font;
 		}
 
 		private bool LoadSettings()
@@ -1429,7 +1429,7 @@ namespace Updater
 			string numberString = number.ToString();
 			if (numberString.Length > MaxExtensionLength)
 			{
-				numberString = numberString.Substring(numberString.Length - 3);
+				numberString = numberString.Substring(numberString.Length - MaxExtensionLength);
 			}
 
 			// 099
