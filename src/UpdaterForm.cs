@@ -223,8 +223,7 @@ namespace Updater
 			{
 				if (!string.IsNullOrEmpty(message))
 				{
-					string s = string.Format("{0} {1:0}", message, (until - DateTime.Now).TotalSeconds);
-					this.Status(s);
+					this.Status(string.Format("{0} {1:0}", message, (until - DateTime.Now).TotalSeconds));
 				}
 				
 				Application.DoEvents();
@@ -488,7 +487,7 @@ namespace Updater
 
 				if (string.IsNullOrEmpty(targetDir))
 				{
-					targetDir = mc.nz(Z_REG.GetSetting(key: "CurrentApplication", appName: string.Empty, valueName: "TargetDir"), string.Empty); ;
+					targetDir = mc.nz(Z_REG.GetSetting(key: "CurrentApplication", appName: string.Empty, valueName: "TargetDir"), string.Empty);
 				}
 
 				if (string.IsNullOrEmpty(targetDir))
@@ -1361,8 +1360,7 @@ namespace Updater
 				}
 				if (downloadError)
 				{
-					string s = string.Format("Die heruntergeladenen Dateien sind fehlerhaft/beschädigt! {0} wird erneut versuchen die Dateien herunter zu laden", Application.ProductName);
-					Error(s);
+					Error(string.Format("Die heruntergeladenen Dateien sind fehlerhaft/beschädigt! {0} wird erneut versuchen die Dateien herunter zu laden", Application.ProductName));
 				}
 			}
 		}
