@@ -1897,6 +1897,6 @@ namespace Updater
 
 		#endregion
 
-		#endregion " Windows Form Designer generated code "
+		#endregion " Component Designer generated code "
 	}
 }
