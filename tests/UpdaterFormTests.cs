@@ -7,12 +7,12 @@ using Xunit;
 
 namespace CareUp.Tests
 {
-	public class JobTests
+	public class UpdaterFormTests
 	{
 		private const string Maintenance = "wurde kein gültiger Wartungsvertrag abgeschlossen";
 
 		[Fact]
-		public void Job1_StartDeletesTheOldLogReadsTheSettingsAndShowsTheCaption()
+		public void StartDeletesTheOldLogReadsTheSettingsAndShowsTheCaption()
 		{
 			using (Setup t = new Setup())
 			{
@@ -34,7 +34,7 @@ namespace CareUp.Tests
 		}
 
 		[Fact]
-		public void Job2_MissingVersionsFileIsReportedAndWeiterTriesAgain()
+		public void MissingVersionsFileIsReportedAndWeiterTriesAgain()
 		{
 			using (Setup t = new Setup())
 			{
@@ -48,7 +48,7 @@ namespace CareUp.Tests
 		}
 
 		[Fact]
-		public void Job2_VersionsLineWithFewerThanThreeFieldsIsRefused()
+		public void VersionsLineWithFewerThanThreeFieldsIsRefused()
 		{
 			using (Setup t = new Setup())
 			{
@@ -61,7 +61,7 @@ namespace CareUp.Tests
 		}
 
 		[Fact]
-		public void Job3_NothingNewerSaysUpToDateAndWeiterRestartsTheApplication()
+		public void NothingNewerSaysUpToDateAndWeiterRestartsTheApplication()
 		{
 			using (Setup t = new Setup())
 			{
@@ -77,7 +77,7 @@ namespace CareUp.Tests
 		}
 
 		[Fact]
-		public void Job4_LicenceOfAnotherCustomerStops()
+		public void LicenceOfAnotherCustomerStops()
 		{
 			using (Setup t = new Setup())
 			{
@@ -91,7 +91,7 @@ namespace CareUp.Tests
 		}
 
 		[Fact]
-		public void Job4_MaintenanceBelowTheOfferedVersionStopsAndModuleMStartsTheMdeServerOnExit()
+		public void MaintenanceBelowTheOfferedVersionStopsAndModuleMStartsTheMdeServerOnExit()
 		{
 			using (Setup t = new Setup())
 			{
@@ -108,7 +108,7 @@ namespace CareUp.Tests
 		}
 
 		[Fact]
-		public void Jobs5To9_WholeUpdateShowsHistoryDownloadsExchangesUnpacksManualsAndRestarts()
+		public void WholeUpdateShowsHistoryDownloadsExchangesUnpacksManualsAndRestarts()
 		{
 			using (Setup t = new Setup())
 			{
@@ -130,7 +130,7 @@ namespace CareUp.Tests
 		}
 
 		[Fact]
-		public void Job5_NoNewerHistoryEntries()
+		public void NoNewerHistoryEntries()
 		{
 			using (Setup t = new Setup())
 			{
@@ -142,7 +142,7 @@ namespace CareUp.Tests
 		}
 
 		[Fact]
-		public void Job6_AbbrechenDuringTheDownloadCancelsIt()
+		public void AbbrechenDuringTheDownloadCancelsIt()
 		{
 			using (Setup t = new Setup())
 			using (Timer timer = new Timer { Interval = 50 })
@@ -170,7 +170,7 @@ namespace CareUp.Tests
 		}
 
 		[Fact]
-		public void Job6_FailedDownloadsAreCounted()
+		public void FailedDownloadsAreCounted()
 		{
 			using (Setup t = new Setup())
 			{
@@ -189,7 +189,7 @@ namespace CareUp.Tests
 		}
 
 		[Fact]
-		public void Job7_ArchiveEntryOutsideTheUpdatesFolderIsRefused()
+		public void ArchiveEntryOutsideTheUpdatesFolderIsRefused()
 		{
 			using (Setup t = new Setup())
 			{
@@ -205,7 +205,7 @@ namespace CareUp.Tests
 		}
 
 		[Fact]
-		public void Job7_FailedExchangeRestoresTheBackups()
+		public void FailedExchangeRestoresTheBackups()
 		{
 			using (Setup t = new Setup())
 			{
@@ -222,7 +222,7 @@ namespace CareUp.Tests
 		}
 
 		[Fact]
-		public void Job8_UnchangedManualsAreNotDownloadedAgain()
+		public void UnchangedManualsAreNotDownloadedAgain()
 		{
 			using (Setup t = new Setup())
 			{
@@ -238,7 +238,7 @@ namespace CareUp.Tests
 		}
 
 		[Fact]
-		public void Job10_NextVersionNotCoveredByTheLicenceFailsActivationAndStays()
+		public void NextVersionNotCoveredByTheLicenceFailsActivationAndStays()
 		{
 			using (Setup t = new Setup())
 			{
@@ -255,7 +255,7 @@ namespace CareUp.Tests
 		}
 
 		[Fact]
-		public void Job11_RunningMdeServerIsStoppedForTheExchangeAndStartedAgain()
+		public void RunningMdeServerIsStoppedForTheExchangeAndStartedAgain()
 		{
 			using (Setup t = new Setup())
 			{
@@ -271,7 +271,7 @@ namespace CareUp.Tests
 		}
 
 		[Fact]
-		public void Job12_MessagesAndErrorsAreLoggedWithATimeStamp()
+		public void MessagesAndErrorsAreLoggedWithATimeStamp()
 		{
 			using (Setup t = new Setup())
 			{
